@@ -6,7 +6,7 @@ namespace Utilities
 {
     public static class StringUtility
     {
-        public static string GetRowFromHtmlTable(string html, string identifier, string endIdentifier = "</tr>")
+        public static string GetRowFromHtmlTable(this string html, string identifier, string endIdentifier = "</tr>")
         {
             var start = html.IndexOf(identifier, StringComparison.OrdinalIgnoreCase);
             if (start < 0) throw new InvalidOperationException($"identifier {identifier} missing from html");

@@ -9,7 +9,7 @@ namespace BelteTia.Utilities
     /// Static helpers for per-parcel charges, invoice sums, surcharges and VAT; every money result
     /// that is rounded uses two decimals with midpoint away from zero.
     /// </summary>
-    public class Calculation
+    public static class Calculation
     {
         public static decimal CalculateServicesAmount(string parcelServiceString, string countryCode, IEnumerable<ServicePrice> services, IEnumerable<ServicePrice> defaultServices, out List<string> missingServices)
         {
@@ -277,7 +277,7 @@ namespace BelteTia.Utilities
             return uid.StartsWith("ATU", StringComparison.OrdinalIgnoreCase) ? 0.2M : 0;
         }
 
-        public static decimal AdjustAmount(decimal price, decimal indexAdjustment)
+        public static decimal AdjustAmount(this decimal price, decimal indexAdjustment)
         {
             // Adjustment is in percent, e.g. 4.20 at 2.5 gives 4.305, rounded to 4.31.
             return decimal.Round(price * (1 + indexAdjustment / 100), 2, MidpointRounding.AwayFromZero);

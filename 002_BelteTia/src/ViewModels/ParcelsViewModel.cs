@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using BelteTia.DataAccess;
 using BelteTia.Model;
 using BelteTia.Utilities;
+using LoggerFactory = BelteTia.Utilities.LoggerFactory;
 
 namespace BelteTia.ViewModels
 {

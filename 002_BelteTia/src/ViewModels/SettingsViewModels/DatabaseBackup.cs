@@ -4,6 +4,7 @@ using System.IO;
 using BelteTia.Utilities;
 using Microsoft.Extensions.Logging;
 using BelteTia.Utilities.FileHelper;
+using LoggerFactory = BelteTia.Utilities.LoggerFactory;
 
 namespace BelteTia.ViewModels.SettingsViewModels
 {

@@ -226,7 +226,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
                     selectedDir = dialog.SelectedPath;
                     if (Directory.EnumerateFileSystemEntries(selectedDir, "*.*").Any(x => Path.GetFileName(x) != "Settings.xml"))
                     {
-                        SystemMessageHandler.AddMessage("Verzeichnis muss leer sein", isVisible: true);
+                        SystemMessageHandler.AddMessage("Verzeichnis muss leer sein", isError: true);
                         return;
                     }
 
@@ -244,7 +244,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             catch (Exception ex)
             {
                 _logger.LogCritical(ex, "Error setting working dir {WorkingDirectory}", selectedDir);
-                SystemMessageHandler.AddMessage("Fehler beim Verschieben des Arbeitsverzeichnisses", isVisible: true);
+                SystemMessageHandler.AddMessage("Fehler beim Verschieben des Arbeitsverzeichnisses", isError: true);
             }
         }
 
@@ -314,7 +314,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
                 if (!backupFile.Exists)
                 {
                     _logger.LogCritical("Backup file does not exist");
-                    SystemMessageHandler.AddMessage("Fehler beim Sichern der Datenbank", isVisible: true);
+                    SystemMessageHandler.AddMessage("Fehler beim Sichern der Datenbank", isError: true);
 
                     return false;
                 }
@@ -333,7 +333,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             catch (Exception ex)
             {
                 _logger.LogCritical("Error creating Backup", ex);
-                SystemMessageHandler.AddMessage("Fehler beim Sichern der Datenbank", isVisible: true);
+                SystemMessageHandler.AddMessage("Fehler beim Sichern der Datenbank", isError: true);
             }
 
             return false;
@@ -350,7 +350,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
 
             if (!BackupDatabase(ApplicationSettings.DatabasePath, "Restore"))
             {
-                SystemMessageHandler.AddMessage("Backup konnte vor der Wiederherstellung nicht erfolgreich erstellt werden.", isVisible: false);
+                SystemMessageHandler.AddMessage("Backup konnte vor der Wiederherstellung nicht erfolgreich erstellt werden.", isError: false);
                 return;
             }
 
@@ -392,7 +392,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error updating Application");
-                SystemMessageHandler.AddMessage("Fehler beim Update", isVisible: true);
+                SystemMessageHandler.AddMessage("Fehler beim Update", isError: true);
                 SystemMessageHandler.AddMessage("Update manuell durchführen");
             }
         }
@@ -438,7 +438,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
                 {
                     _logger.LogWarning(ex, "Error deleting incomplete update");
                 }
-                SystemMessageHandler.AddMessage("Fehler beim Herunterladen des Updates", isVisible: true);
+                SystemMessageHandler.AddMessage("Fehler beim Herunterladen des Updates", isError: true);
                 OnPropertyChanged(nameof(CanUpdate));
                 return;
             }
@@ -499,7 +499,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
                     {
                         if (string.IsNullOrEmpty(country.Code))
                         {
-                            SystemMessageHandler.AddMessage("Code und Zone müssen ausgefüllt sein.", isVisible: true);
+                            SystemMessageHandler.AddMessage("Code und Zone müssen ausgefüllt sein.", isError: true);
                             return;
                         }
 
@@ -522,7 +522,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             catch (Exception ex)
             {
                 _logger.LogCritical("Error saving countries.", ex);
-                SystemMessageHandler.AddMessage("Fehler beim Speichern der Länder", isVisible: false);
+                SystemMessageHandler.AddMessage("Fehler beim Speichern der Länder", isError: false);
             }
         }
 
@@ -545,7 +545,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             catch (Exception ex)
             {
                 _logger.LogCritical("Error initializing countries.", ex);
-                SystemMessageHandler.AddMessage("Fehler beim neu Einlesen der Länder", isVisible: true);
+                SystemMessageHandler.AddMessage("Fehler beim neu Einlesen der Länder", isError: true);
             }
         }
 
