@@ -11,9 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using FileHelpers;
-using BelteTia.Commands;
 using BelteTia.DataAccess;
-using BelteTia.Enums;
 using BelteTia.Model;
 using BelteTia.Utilities;
 using BelteTia.ViewModels.csv;
@@ -112,6 +110,40 @@ namespace BelteTia.ViewModels
         {
             get => _canDeleteInvoices;
             set => RaisePropertyChanged(ref _canDeleteInvoices, value);
+        }
+
+        public InvoicesViewModel(MainViewModel mvm) : base(mvm)
+        {
+            _logger = BelteTia.Utilities.LoggerFactory.Instance.CreateLogger("InvoicesViewModel");
+            Invoices = new ObservableCollection<Invoice>();
+            UnpaidInvoices = new ObservableCollection<Invoice>();
+            PaidInvoices = new ObservableCollection<Invoice>();
+            Credits = new ObservableCollection<Credit>();
+            DoneCredits = new ObservableCollection<Credit>();
+            SelectedInvoices = new List<Invoice>();
+            SelectedCredits = new List<Credit>();
+            InvoiceDate = DateTime.Today;
+
+            PrintInvoiceCommand = new CommandParam(OPT_PrintInvoices);
+            ExportInvoicesCsvCommand = new CommandParam(OPT_ExportInvoicesCsv);
+            ExportParcelsCsvCommand = new CommandParam(OPT_ExportParcelsCsv);
+            ExportCreditsCsvCommand = new CommandParam(OPT_ExportCreditsCsv);
+            PrintCreditsCommand = new CommandParam(OPT_PrintCredits);
+            PrintReminderCommand = new CommandParam(OPT_PrintReminder);
+            EditTemplateCommand = new Command(() => global::Utilities.File.OpenProgram.StartNotePad(ApplicationSettings.InvoiceTemplatePath));
+            GenerateInvoicesCommand = new CommandParam(OPT_GenerateInvoices);
+            GenerateCreditsCommand = new CommandParam(OPT_GenerateCredits);
+            DeleteInvoicesCommand = new CommandParam(OPT_DeleteInvoices);
+            DeleteCreditsCommand = new CommandParam(OPT_DeleteCredits);
+            TogglePaidCommand = new CommandParam(OPT_ToggleIsPaid);
+            SearchInvoicesCommand = new CommandParam(OPT_SearchInvoices);
+            CancelInvoicesCommand = new CommandParam(OPT_CancelInvoices);
+            UpdateHighestInvoiceNumberCommand = new CommandParam(OPT_UpdateHighestInvoiceNumber);
+            UpdateHighestCreditNumberCommand = new CommandParam(OPT_UpdateHighestCreditNumber);
+
+            // The first load runs in the background, as on the other pages.
+            OPT_SearchInvoicesAndCredits(null);
+            OPT_GetHighestInvoiceAndCreditNumber(null);
         }
 
         /// <summary>
