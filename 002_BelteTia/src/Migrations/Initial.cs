@@ -559,6 +559,9 @@ namespace BelteTia.Migrations
                 name: "InvoiceServices");
 
             migrationBuilder.DropTable(
+                name: "ParcelServices");
+
+            migrationBuilder.DropTable(
                 name: "Parcels");
 
             migrationBuilder.DropTable(
@@ -573,10 +576,13 @@ namespace BelteTia.Migrations
             migrationBuilder.DropTable(
                 name: "Surcharges");
 
-            // Invoices, Customers and Tenants are dropped last, after the tables listed before
-            // them, so dependent tables go before the tables they reference.
+            // Invoices, Credits, Customers and Tenants are dropped last, after the tables listed
+            // before them, so dependent tables go before the tables they reference.
             migrationBuilder.DropTable(
                 name: "Invoices");
+
+            migrationBuilder.DropTable(
+                name: "Credits");
 
             migrationBuilder.DropTable(
                 name: "Customers");
