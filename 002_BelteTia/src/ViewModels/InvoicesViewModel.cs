@@ -645,6 +645,8 @@ namespace BelteTia.ViewModels
 
                 if (invoice.Parcels == null)
                     db.Entry(invoice).Collection(x => x.Parcels).Load();
+                if (invoice.Surcharges == null)
+                    db.Entry(invoice).Collection(x => x.Surcharges).Load();
 
                 // recalculate invoice amounts
                 foreach (var parcel in invoice.Parcels)
