@@ -278,9 +278,8 @@ namespace BelteTia.ViewModels
                 foreach (Parcel parcel in parcels)
                 {
                     // The parcel comes from the grid, not this context, so it is attached before
-                    // its customer is loaded and its state is changed.
+                    // its state is changed.
                     db.Attach(parcel);
-                    db.Entry(parcel).Reference(x => x.Customer).Load();
                     // Prices are looked up for each parcel's own customer, so one batch can mix
                     // customers.
                     Customer customer = db.Customers.Find(parcel.CustomerKey);

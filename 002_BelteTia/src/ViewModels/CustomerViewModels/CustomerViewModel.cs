@@ -951,7 +951,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
             ICollection<Price> customerPrices)
         {
             // An empty reseller list always passes.
-            if (!intermediaryPrices?.Any() ?? false)
+            if (!intermediaryPrices?.Any() ?? true)
                 return true;
 
             // The first reseller price that breaks a rule stops the check and shows one message.
