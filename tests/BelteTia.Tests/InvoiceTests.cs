@@ -26,7 +26,7 @@ namespace BelteTia.Tests
             List<Parcel> parcels;
             using (var db = new ApplicationDbContext())
             {
-                parcels = db.Parcels.Include(x => x.ParcelServices).Include(x => x.Customer).Include(x => x.Invoice).ThenInclude(i => i.Customer).ToList();
+                parcels = db.Parcels.Include(x => x.ParcelServices).Include(x => x.Customer).Include(x => x.Invoice).ThenInclude(i => i.Customer).Where(x => x.ParcelNumber == "2").ToList();
             }
 
             InvoicesViewModel.RecalculateInvoice(new[] { parcels[0].Invoice });

@@ -643,8 +643,7 @@ namespace BelteTia.ViewModels
 
                 db.Attach(invoice);
 
-                if (invoice.Parcels == null)
-                    db.Entry(invoice).Collection(x => x.Parcels).Load();
+                db.Entry(invoice).Collection(x => x.Parcels).Query().Include(x => x.ParcelServices).Load();
                 if (invoice.Surcharges == null)
                     db.Entry(invoice).Collection(x => x.Surcharges).Load();
 
