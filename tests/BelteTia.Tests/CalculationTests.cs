@@ -112,6 +112,8 @@ namespace BelteTia.Tests
 
             Assert.Equal(3.8m, Calculation.CalculateIgAmount(0, 0.5m, 2, "FR", Prices, intermediaryPrices, Countries, "", true));
             Assert.Equal(0.15m, Calculation.CalculateIgAmount(0, 0.5m, 2, "US", Prices, intermediaryPrices, Countries, "", true));
+            // An unknown country counts as zone 99 too.
+            Assert.Equal(0.15m, Calculation.CalculateIgAmount(0, 0.5m, 2, "XX", Prices, intermediaryPrices, Countries, "", true));
         }
 
         [Fact]

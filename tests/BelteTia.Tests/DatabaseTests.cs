@@ -107,6 +107,9 @@ namespace BelteTia.Tests
             using (var db = new ApplicationDbContext())
             {
                 Assert.Equal(BaseSettings.TenantName, db.GetTenant(BaseSettings.TenantName).Name);
+                db.Tenants.Add(new Tenant { Name = "Other" });
+                db.SaveChanges();
+                Assert.Equal("Other", db.GetTenant("Other").Name);
                 Assert.Equal(SettingsViewModel.GenerateCountries().Count(), db.Countries.Count());
                 Assert.Equal(PricesViewModel.GenerateDefaultPrices(null).Select(x => x.Price_A), db.GetDefaultPrices().OrderBy(x => x.Weight).Select(x => x.Price_A));
                 Assert.Equal(PricesViewModel.GenerateDefaultIntermediaryPrices(null).Count(), db.GetDefaultIntermediaryPrices().Count());

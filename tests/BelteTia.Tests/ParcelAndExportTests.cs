@@ -37,6 +37,17 @@ namespace BelteTia.Tests
         }
 
         [Fact]
+        public void NewParcelLayout_ReadsBackTheParcelNumberItWrites()
+        {
+            var engine = new FileHelperEngine<GlsDataV2>();
+            engine.HeaderText = engine.GetFileHeader();
+
+            var csv = engine.WriteString(new[] { new GlsDataV2 { Paketnummer = 50000000001, Beleg_Datum = new DateTime(2024, 1, 5), Datum = new DateTime(2024, 1, 5) } });
+
+            Assert.Equal(50000000001, Assert.Single(engine.ReadString(csv)).Paketnummer);
+        }
+
+        [Fact]
         public void ParcelLine_IsWrittenInGermanFormats()
         {
             var engine = new FileHelperEngine<CsvExportParcelItem>();

@@ -127,15 +127,15 @@ namespace BelteTia.Utilities
             var countryPrice = GetCountry(parcelCountryCode, countries, services, isNewParcel);
 
             // Unknown country or zone 99 without intermediary prices falls back to the given
-            // amount plus a flat 20. With intermediary prices present and an unknown country, the
-            // zone read below dereferences null.
+            // amount plus a flat 20. With intermediary prices present, an unknown country counts
+            // as zone 99.
             if ((countryPrice == null || countryPrice.Zone == 99) && intermediaryPrices == null)
             {
                 return glsAmount + modifications + 20; 
             }
 
             // Service T forces zone 9 regardless of the destination country.
-            int countryZone = services?.Contains("T", StringComparison.Ordinal) == true ? 9 : countryPrice.Zone;
+            int countryZone = services?.Contains("T", StringComparison.Ordinal) == true ? 9 : countryPrice?.Zone ?? 99;
 
             // Picks the smallest weight step at or above the parcel weight; e.g. steps 1, 3, 5 and
             // weight 2.4 give step 3. Heavier than every step uses the highest step. An empty list

@@ -192,9 +192,8 @@ namespace BelteTia.Utilities
 
         public static Tenant GetTenant(this ApplicationDbContext db, string tenantName)
         {
-            // Looks up the tenant from the settings name; the tenantName argument is not used.
             // SingleOrDefault throws if two tenants share the name.
-            var tenant = db.Tenants.SingleOrDefault(x => x.Name == BaseSettings.TenantName);
+            var tenant = db.Tenants.SingleOrDefault(x => x.Name == tenantName);
 
             if (tenant is null)
             {

@@ -24,7 +24,7 @@ namespace BelteTia.Utilities.FileHelper
 
         public override string FieldToString(object fieldValue)
         {
-            return ((long)fieldValue).ToString("F", new CultureInfo("de-DE"));
+            return ((long)fieldValue).ToString("D", new CultureInfo("de-DE"));
         }
     }
 }
