@@ -1095,6 +1095,7 @@ namespace BelteTia.ViewModels
             var count = (double)invoices.Count();
             var j = 0;
             var progressIteration = 0;
+            var failed = 0;
             var template = File.ReadAllText(ApplicationSettings.InvoiceTemplatePath);
 
             using var db = new ApplicationDbContext();
@@ -1169,13 +1170,27 @@ namespace BelteTia.ViewModels
                     _logger.LogCritical(e,
                         "Error genarting credit {InvoiceNumber} for customer {CustomerName} with gross sum {GrossSum}.",
                         invoice.InvoiceNumberFormatted, invoice.Customer.Name, invoice.GrossSum);
+                    failed++;
+                    // An invoice marked printed in this run goes back to the open list. It keeps
+                    // its number, so the next run prints it again under that number.
+                    if (db.Entry(invoice).State == EntityState.Modified)
+                    {
+                        invoice.IsPrinted = false;
+                        Application.Current?.Dispatcher.Invoke(() =>
+                        {
+                            UnpaidInvoices.Remove(invoice);
+                            Invoices.Add(invoice);
+                        });
+                    }
+                    SystemMessageHandler.AddMessage(
+                        $"Fehler beim Drucken der Rechnung {invoice.InvoiceNumberFormatted}", true);
                 }
             }
 
             // If no invoice needed a number, this writes back the unchanged starting value.
             tenant.LastInvoiceNumber = currentInvoiceNumber;
             db.SaveChanges();
-            SystemMessageHandler.AddMessage($"{count} Rechnungen gedruckt");
+            SystemMessageHandler.AddMessage($"{count - failed} Rechnungen gedruckt");
             var p = new Process
             {
                 StartInfo =
@@ -1393,6 +1408,7 @@ namespace BelteTia.ViewModels
                 var count = credits.Count();
                 var iteration = 0;
                 var j = 0;
+                var failed = 0;
                 var template = File.ReadAllText(ApplicationSettings.InvoiceTemplatePath);
 
                 using var db = new ApplicationDbContext();
@@ -1456,6 +1472,7 @@ namespace BelteTia.ViewModels
                         _logger.LogCritical(e,
                             "Error printing credit {CreditNumber} for customer {CustomerName} with gross sum {GrossSum}.",
                             credit.CreditNumberFormatted, credit.Customer.Name, credit.GrossSum);
+                        failed++;
                         SystemMessageHandler.AddMessage(
                             $"Fehler beim Drucken der Gutschrift {credit.CreditNumberFormatted}", true);
                     }
@@ -1466,7 +1483,7 @@ namespace BelteTia.ViewModels
                 tenant.LastCreditNumber = currentCreditNumber;
 
                 db.SaveChanges();
-                SystemMessageHandler.AddMessage($"{count} Gutschriften gedruckt");
+                SystemMessageHandler.AddMessage($"{count - failed} Gutschriften gedruckt");
                 var p = new Process
                 {
                     StartInfo =
@@ -1539,13 +1556,14 @@ namespace BelteTia.ViewModels
 
         /// <summary>
         /// Prints a reminder PDF for each invoice. The numbers and flags are not changed, and
-        /// nothing is saved. A failure on one invoice is logged and skipped.
+        /// nothing is saved. A failure on one invoice is logged, shown and skipped.
         /// </summary>
         private void PrintReminder(IEnumerable<Invoice> invoices)
         {
             if (!invoices.Any()) return;
             var count = (double)invoices.Count();
             var iteration = 0;
+            var failed = 0;
             var template = File.ReadAllText(ApplicationSettings.InvoiceTemplatePath);
 
             foreach (var invoice in invoices)
@@ -1570,10 +1588,13 @@ namespace BelteTia.ViewModels
                     _logger.LogCritical(e,
                         "Error genarting reminder {InvoiceNumber} for customer {CustomerName} with gross sum {GrossSum}.",
                         invoice.InvoiceNumberFormatted, invoice.Customer.Name, invoice.GrossSum);
+                    failed++;
+                    SystemMessageHandler.AddMessage(
+                        $"Fehler beim Drucken der Zahlungserinnerung {invoice.InvoiceNumberFormatted}", true);
                 }
             }
 
-            SystemMessageHandler.AddMessage($"{count} Zahlungserinnerung(en) gedruckt");
+            SystemMessageHandler.AddMessage($"{count - failed} Zahlungserinnerung(en) gedruckt");
             var p = new Process
             {
                 StartInfo =
