@@ -1,5 +1,9 @@
+using System;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using BelteTia.Utilities;
+using Microsoft.Extensions.Logging;
+using LoggerFactory = BelteTia.Utilities.LoggerFactory;
 
 namespace BelteTia.ViewModels;
 
@@ -43,6 +47,20 @@ public class PageViewModel : BaseViewModel
     GoToCustomerCommand = new CommandParam(param => GoToCustomer(param));
   }
   #endregion
+
+  /// <summary>
+  /// Runs a page's load on a pool thread without waiting for it. A failing load is logged and shown
+  /// as a message, so it does not end the program from the unawaited call.
+  /// </summary>
+  protected async void LoadInBackground(Action load) {
+    try {
+      await Task.Run(load);
+    }
+    catch (Exception ex) {
+      LoggerFactory.Instance.CreateLogger(GetType().Name).LogCritical(ex, "Error loading {Load}", load.Method.Name);
+      SystemMessageHandler.AddMessage("Fehler beim Laden der Daten", true);
+    }
+  }
 
   private void GoToInvoice(object invoiceId) {
     var filter = $"{nameof(invoiceId)}::{invoiceId}";

@@ -162,16 +162,16 @@ namespace BelteTia.ViewModels
 
         /// <summary>
         /// The five loads start in parallel and are not awaited, so they may finish in any order.
-        /// Each one sets only its own collection. An exception in a load is not caught here and
+        /// Each one sets only its own collection. An exception in a load is logged and shown, and
         /// does not reach the constructor.
         /// </summary>
         public PricesViewModel(MainViewModel mvm) : base(mvm)
         {
-            new Action(async () => { await Task.Run(GetServicePrices); }).Invoke();
-            new Action(async () => { await Task.Run(GetCustomServicePrices); }).Invoke();
-            new Action(async () => { await Task.Run(GetInvoiceServices); }).Invoke();
-            new Action(async () => { await Task.Run(GetPrices); }).Invoke();
-            new Action(async () => { await Task.Run(GetSurchargePrices); }).Invoke();
+            LoadInBackground(GetServicePrices);
+            LoadInBackground(GetCustomServicePrices);
+            LoadInBackground(GetInvoiceServices);
+            LoadInBackground(GetPrices);
+            LoadInBackground(GetSurchargePrices);
             // Each command moves its work off the UI thread. The commands do not block each other,
             // so a save and a delete can run at the same time against separate contexts.
             SaveServicePricesCommand = new Command(async () => { await Task.Run(SaveServicePrices); });

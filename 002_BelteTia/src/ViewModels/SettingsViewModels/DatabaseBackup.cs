@@ -64,7 +64,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
 			}
 			catch (Exception ex)
 			{
-				_logger.LogCritical("Could not parse backup file date", ex);
+				_logger.LogCritical(ex, "Could not parse backup file date");
 				SystemMessageHandler.AddMessage("Fehler beim Auslesend der Sicherungen.", true);
 			}
 		}

@@ -199,11 +199,11 @@ namespace BelteTia.ViewModels.SettingsViewModels
         public SettingsViewModel(MainViewModel mvm)
             : base(mvm)
         {
-            CheckForUpdate();
+            LoadInBackground(CheckForUpdate);
 
             GetDatabaseBackups();
 
-            new Action(async () => await Task.Run(GetCountries)).Invoke();
+            LoadInBackground(GetCountries);
         }
 
         #endregion
@@ -332,7 +332,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogCritical("Error creating Backup", ex);
+                _logger.LogCritical(ex, "Error creating Backup");
                 SystemMessageHandler.AddMessage("Fehler beim Sichern der Datenbank", isError: true);
             }
 
@@ -354,6 +354,8 @@ namespace BelteTia.ViewModels.SettingsViewModels
                 return;
             }
 
+            // Pooled connections, the backup's among them, keep the database file open.
+            SqliteConnection.ClearAllPools();
             ApplicationSettings.DatabasePath.Delete();
 
             databaseFile.CopyTo(ApplicationSettings.DatabasePath.FullName!);
@@ -420,7 +422,8 @@ namespace BelteTia.ViewModels.SettingsViewModels
 
             Application.Current?.Dispatcher.Invoke(() =>
             {
-                Progress = bytesIn / totalBytes;
+                // Without a content length the total is -1, and the bar waits for the end.
+                Progress = totalBytes > 0 ? bytesIn / totalBytes : 0;
             });
         }
 
@@ -465,7 +468,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogWarning("Error getting online Version", ex);
+                _logger.LogWarning(ex, "Error getting online Version");
             }
 
             if (!OnlineVersionIsNewer)
@@ -521,7 +524,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogCritical("Error saving countries.", ex);
+                _logger.LogCritical(ex, "Error saving countries.");
                 SystemMessageHandler.AddMessage("Fehler beim Speichern der Länder", isError: false);
             }
         }
@@ -544,7 +547,7 @@ namespace BelteTia.ViewModels.SettingsViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogCritical("Error initializing countries.", ex);
+                _logger.LogCritical(ex, "Error initializing countries.");
                 SystemMessageHandler.AddMessage("Fehler beim neu Einlesen der Länder", isError: true);
             }
         }
