@@ -116,7 +116,7 @@ namespace BelteTia.ViewModels
 
             // Default custom service prices load in the background without being awaited, so
             // CustomServicePrices stays null until they arrive.
-            new Action(async () => await Task.Run(GetDefaultCustomServices)).Invoke();
+            LoadInBackground(GetDefaultCustomServices);
         }
 
         private void DeleteParcels(IEnumerable<Parcel> parcels)
@@ -157,7 +157,7 @@ namespace BelteTia.ViewModels
                 db.SaveChanges();
 
                 InvoicesViewModel.RecalculateInvoice(invoices);
-                SystemMessageHandler.AddMessage(invoices.Any() ? $"{count} Pakete gelöscht. Rechnungen neu generiert." : $"{count} Pakete gelöscht.", false);
+                SystemMessageHandler.AddMessage(invoices.Any() ? $"{iteration} Pakete gelöscht. Rechnungen neu generiert." : $"{iteration} Pakete gelöscht.", false);
             }
             catch (Exception ex)
             {
@@ -201,7 +201,7 @@ namespace BelteTia.ViewModels
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
                     SearchResultGridIsVisible = true;
-                    Parcels.Add(parcel);
+                    if (parcel is not null) Parcels.Add(parcel);
                 });
                 return;
             }
@@ -210,7 +210,7 @@ namespace BelteTia.ViewModels
                 .Where(x => x.CanRead && x.GetIndexParameters().Length == 0)
                 .ToList();
 
-            double total = db.Parcels.Count();
+            double total = db.Parcels.Count(x => x.Credit == null && (x.Invoice == null || x.Invoice.IsPaid == false));
             int iteration = 0;
 
             // Only parcels without a credit, and either without an invoice or with an unpaid one,

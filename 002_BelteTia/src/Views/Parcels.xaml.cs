@@ -60,6 +60,8 @@ namespace BelteTia.Views
             if (sender is not DataGrid datagrid) return;
 
             var currentCell = datagrid.CurrentCell;
+            // Without a current cell the whole rows are copied.
+            if (currentCell.Column == null) return;
             // DisplayIndex follows the column's on-screen position, which matches the order of the
             // clipboard row content.
             var currentCellValue =

@@ -367,8 +367,8 @@ namespace BelteTia.ViewModels.CustomerViewModels
             SelectedCustomerParcels = new ObservableCollection<Parcel>();
             // Defaults and intermediaries load in the background when the screen is built. The
             // Create commands copy from whatever defaults are loaded when they run.
-            new Action(async () => await Task.Run(GetDefaults)).Invoke();
-            new Action(async () => await Task.Run(GetIntermediaries)).Invoke();
+            LoadInBackground(GetDefaults);
+            LoadInBackground(GetIntermediaries);
         }
 
         private void CreateSurcharges()
@@ -398,9 +398,9 @@ namespace BelteTia.ViewModels.CustomerViewModels
 
         private void CreateCustomServices()
         {
-            // With no default custom services to copy from, a message is shown and the customer's
-            // list is left unchanged.
-            if (!DefaultCustomServices?.Any() ?? false)
+            // With no default custom services to copy from, or before they are loaded, a message is
+            // shown and the customer's list is left unchanged.
+            if (!DefaultCustomServices?.Any() ?? true)
             {
                 SystemMessageHandler.AddMessage("Es wurden noch keine Default Custom Services angelegt.", true);
                 return;
@@ -418,9 +418,9 @@ namespace BelteTia.ViewModels.CustomerViewModels
 
         private void CreateInvoiceServices()
         {
-            // With no default per-invoice services to copy from, a message is shown and the
-            // customer's list is left unchanged.
-            if (!DefaultInvoiceServices?.Any() ?? false)
+            // With no default per-invoice services to copy from, or before they are loaded, a
+            // message is shown and the customer's list is left unchanged.
+            if (!DefaultInvoiceServices?.Any() ?? true)
             {
                 SystemMessageHandler.AddMessage("Es wurden noch keine default Services pro Rechnung angelegt.", true);
                 return;
@@ -1312,6 +1312,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
             if (idFilter.Identifier != null)
             {
                 var customer = db.Customers.SingleOrDefault(x => x.Id == idFilter.Filter);
+                if (customer == null) return;
 
                 LoadCustomerRelations(db, customer);
                 // The intermediary is loaded for the single customer found by identifier before it
@@ -1414,8 +1415,13 @@ namespace BelteTia.ViewModels.CustomerViewModels
 
         public async void LoadSelectedCustomerParcels(string customerId)
         {
-            // A customer with no Id, such as one just created, has no parcels to load.
-            if (string.IsNullOrEmpty(customerId)) return;
+            // A customer with no Id, such as one just created, has no parcels to load, so the
+            // previous customer's parcels are cleared.
+            if (string.IsNullOrEmpty(customerId))
+            {
+                SelectedCustomerParcels = new ObservableCollection<Parcel>();
+                return;
+            }
 
             await Task.Run(() =>
             {
