@@ -210,12 +210,13 @@ namespace BelteTia.ViewModels
                 .Where(x => x.CanRead && x.GetIndexParameters().Length == 0)
                 .ToList();
 
-            double total = db.Parcels.Count(x => x.Credit == null && (x.Invoice == null || x.Invoice.IsPaid == false));
-            int iteration = 0;
-
             // Only parcels without a credit, and either without an invoice or with an unpaid one,
             // are searched.
-            foreach (Parcel parcel in db.Parcels.Where(x => x.Credit == null && (x.Invoice == null || x.Invoice.IsPaid == false)))
+            IQueryable<Parcel> searchedParcels = db.Parcels.Where(x => x.Credit == null && (x.Invoice == null || x.Invoice.IsPaid == false));
+            double total = searchedParcels.Count();
+            int iteration = 0;
+
+            foreach (Parcel parcel in searchedParcels)
             {
                 // A parcel matches when the text of any readable, non-indexed public property
                 // contains the filter, ignoring case. With an empty filter every parcel matches on
