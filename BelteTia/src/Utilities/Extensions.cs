@@ -14,8 +14,8 @@ namespace BelteTia.Utilities
         /// <summary>
         /// Tolerances for comparing double weights, which may not be exactly representable.
         /// </summary>
-        private const double _3 = 0.001;
-        private const double _4 = 0.0001;
+        private const double Tolerance3Digits = 0.001;
+        private const double Tolerance4Digits = 0.0001;
 
         /// <summary>
         /// True when the difference is strictly below 0.001.
@@ -23,13 +23,13 @@ namespace BelteTia.Utilities
         public static bool Equals3DigitPrecision(this double left, double right)
         {
             //Precision to 3 digits
-            return Math.Abs(left - right) < _3;
+            return Math.Abs(left - right) < Tolerance3Digits;
         }
 
         public static bool Equals4DigitPrecision(this double left, double right)
         {
             //Precision to 4 digits
-            return Math.Abs(left - right) < _4;
+            return Math.Abs(left - right) < Tolerance4Digits;
         }
 
         public static Price ToPrice(this CsvPrice csvPrice)

@@ -24,10 +24,10 @@ namespace BelteTia.Utilities
         static LoggerFactory()
         {
             instance = new Microsoft.Extensions.Logging.LoggerFactory();
-            SetupSerioLog();
+            SetupSerilog();
         }
 
-        private static void SetupSerioLog()
+        private static void SetupSerilog()
         {
             try
             {

@@ -124,26 +124,26 @@ namespace BelteTia.ViewModels
             SelectedCredits = new List<Credit>();
             InvoiceDate = DateTime.Today;
 
-            PrintInvoiceCommand = new CommandParam(OPT_PrintInvoices);
-            ExportInvoicesCsvCommand = new CommandParam(OPT_ExportInvoicesCsv);
-            ExportParcelsCsvCommand = new CommandParam(OPT_ExportParcelsCsv);
-            ExportCreditsCsvCommand = new CommandParam(OPT_ExportCreditsCsv);
-            PrintCreditsCommand = new CommandParam(OPT_PrintCredits);
-            PrintReminderCommand = new CommandParam(OPT_PrintReminder);
+            PrintInvoiceCommand = new CommandParam(ExecutePrintInvoices);
+            ExportInvoicesCsvCommand = new CommandParam(ExecuteExportInvoicesCsv);
+            ExportParcelsCsvCommand = new CommandParam(ExecuteExportParcelsCsv);
+            ExportCreditsCsvCommand = new CommandParam(ExecuteExportCreditsCsv);
+            PrintCreditsCommand = new CommandParam(ExecutePrintCredits);
+            PrintReminderCommand = new CommandParam(ExecutePrintReminder);
             EditTemplateCommand = new Command(() => global::Utilities.File.OpenProgram.StartNotePad(ApplicationSettings.InvoiceTemplatePath));
-            GenerateInvoicesCommand = new CommandParam(OPT_GenerateInvoices);
-            GenerateCreditsCommand = new CommandParam(OPT_GenerateCredits);
-            DeleteInvoicesCommand = new CommandParam(OPT_DeleteInvoices);
-            DeleteCreditsCommand = new CommandParam(OPT_DeleteCredits);
-            TogglePaidCommand = new CommandParam(OPT_ToggleIsPaid);
-            SearchInvoicesCommand = new CommandParam(OPT_SearchInvoices);
-            CancelInvoicesCommand = new CommandParam(OPT_CancelInvoices);
-            UpdateHighestInvoiceNumberCommand = new CommandParam(OPT_UpdateHighestInvoiceNumber);
-            UpdateHighestCreditNumberCommand = new CommandParam(OPT_UpdateHighestCreditNumber);
+            GenerateInvoicesCommand = new CommandParam(ExecuteGenerateInvoices);
+            GenerateCreditsCommand = new CommandParam(ExecuteGenerateCredits);
+            DeleteInvoicesCommand = new CommandParam(ExecuteDeleteInvoices);
+            DeleteCreditsCommand = new CommandParam(ExecuteDeleteCredits);
+            TogglePaidCommand = new CommandParam(ExecuteToggleIsPaid);
+            SearchInvoicesCommand = new CommandParam(ExecuteSearchInvoices);
+            CancelInvoicesCommand = new CommandParam(ExecuteCancelInvoices);
+            UpdateHighestInvoiceNumberCommand = new CommandParam(ExecuteUpdateHighestInvoiceNumber);
+            UpdateHighestCreditNumberCommand = new CommandParam(ExecuteUpdateHighestCreditNumber);
 
             // The first load runs in the background, as on the other pages.
-            OPT_SearchInvoicesAndCredits(null);
-            OPT_GetHighestInvoiceAndCreditNumber(null);
+            ExecuteSearchInvoicesAndCredits(null);
+            ExecuteGetHighestInvoiceAndCreditNumber(null);
         }
 
         /// <summary>
@@ -637,9 +637,9 @@ namespace BelteTia.ViewModels
 
                 var prices = PricesViewModel.GetCustomerPrices(db, invoice.Customer);
                 var servicePrices = PricesViewModel.GetCustomerServicePrices(
-                    db, invoice.Customer, out var intermediaryServicePrices);
+                    db, invoice.Customer, out var defaultServicePrices);
                 var customServicePrices = PricesViewModel.GetCustomerCustomServicePrices(
-                    db, invoice.Customer, out var intermediaryCustomServicePrices);
+                    db, invoice.Customer, out var defaultCustomServicePrices);
 
                 db.Attach(invoice);
 
@@ -658,11 +658,11 @@ namespace BelteTia.ViewModels
                     parcel.ServicesAmount = parcel.IsGoodWillParcel
                         ? 0
                         : Calculation.CalculateServicesAmount(
-                            parcel.Services, parcel.CountryCode, servicePrices, intermediaryServicePrices,
+                            parcel.Services, parcel.CountryCode, servicePrices, defaultServicePrices,
                             out _);
 
                     parcel.CustomServicesAmount = Calculation.CalculateCustomServicesAmount(
-                        parcel.CustomServices, customServicePrices, intermediaryCustomServicePrices, out _);
+                        parcel.CustomServices, customServicePrices, defaultCustomServicePrices, out _);
 
                     db.Entry(parcel).State = EntityState.Modified;
                 }
@@ -965,9 +965,9 @@ namespace BelteTia.ViewModels
         {
             var prices = PricesViewModel.GetCustomerPrices(db, customer);
             var servicePrices = PricesViewModel.GetCustomerServicePrices(
-                db, customer, out var intermediaryServicePrices);
+                db, customer, out var defaultServicePrices);
             var customServicePrices = PricesViewModel.GetCustomerCustomServicePrices(
-                db, customer, out var intermediaryCustomServicePrices);
+                db, customer, out var defaultCustomServicePrices);
             var countries = db.Countries.ToList();
 
             var newInvoice = new Invoice
@@ -994,11 +994,11 @@ namespace BelteTia.ViewModels
                     parcel.IsNewParcel);
 
                 parcel.ServicesAmount = parcel.IsGoodWillParcel ? 0 : Calculation.CalculateServicesAmount(
-                    parcel.Services, parcel.CountryCode, servicePrices, intermediaryServicePrices,
+                    parcel.Services, parcel.CountryCode, servicePrices, defaultServicePrices,
                     out _);
 
                 parcel.CustomServicesAmount = Calculation.CalculateCustomServicesAmount(
-                    parcel.CustomServices, customServicePrices, intermediaryCustomServicePrices, out _);
+                    parcel.CustomServices, customServicePrices, defaultCustomServicePrices, out _);
 
                 newInvoice.Parcels ??= new ObservableCollection<Parcel>();
                 newInvoice.Parcels.Add(parcel);
@@ -1093,7 +1093,7 @@ namespace BelteTia.ViewModels
             if (!invoices.Any()) return;
 
             var count = (double)invoices.Count();
-            var j = 0;
+            var issuedNumbers = 0;
             var progressIteration = 0;
             var failed = 0;
             var template = File.ReadAllText(ApplicationSettings.InvoiceTemplatePath);
@@ -1113,12 +1113,12 @@ namespace BelteTia.ViewModels
                     {
                         if (invoice.InvoiceNumber == 0)
                         {
-                            j++;
+                            issuedNumbers++;
 
                             // Numbers come from the stored starting value plus a running offset.
                             // They are not re-read per invoice, so all numbers issued in one run
                             // are consecutive.
-                            currentInvoiceNumber = initialCurrentInvoiceNumber + j;
+                            currentInvoiceNumber = initialCurrentInvoiceNumber + issuedNumbers;
 
                             var existingInvoice =
                                 db.Invoices.SingleOrDefault(x => x.InvoiceNumber == currentInvoiceNumber);
@@ -1407,7 +1407,7 @@ namespace BelteTia.ViewModels
 
                 var count = credits.Count();
                 var iteration = 0;
-                var j = 0;
+                var issuedNumbers = 0;
                 var failed = 0;
                 var template = File.ReadAllText(ApplicationSettings.InvoiceTemplatePath);
 
@@ -1424,9 +1424,9 @@ namespace BelteTia.ViewModels
                         iteration++;
                         if (credit.CreditNumber == 0)
                         {
-                            j++;
+                            issuedNumbers++;
 
-                            currentCreditNumber = initialCurrentCreditNumber + j;
+                            currentCreditNumber = initialCurrentCreditNumber + issuedNumbers;
 
                             var existingCredit =
                                 db.Credits.SingleOrDefault(x => x.CreditNumber == currentCreditNumber);
@@ -1865,12 +1865,12 @@ namespace BelteTia.ViewModels
                     // gives "Parcel.ParcelNumber", and a customer reached from an invoice gives
                     // "Invoice.Customer.Name". Later properties with the same key overwrite
                     // earlier ones.
-                    var keyA = objName + (objName == "" ? "" : ".") + prop.ReflectedType?.Name + "." + prop.Name;
+                    var key = objName + (objName == "" ? "" : ".") + prop.ReflectedType?.Name + "." + prop.Name;
                     // Renaming Credit to Invoice lets one template serve both document kinds. The
                     // replacement applies anywhere in the key, so a property whose name contains
                     // "Credit" is renamed as well.
-                    keyA = keyA.Replace("Credit", "Invoice"); // always select "Invoice" in template html
-                    replacementValueDictionary[keyA] = GetFormattedValue(keyA, val, obj as Parcel);
+                    key = key.Replace("Credit", "Invoice"); // always select "Invoice" in template html
+                    replacementValueDictionary[key] = GetFormattedValue(key, val, obj as Parcel);
                 }
                 else
                     GetReplacementValues(replacementValueDictionary, val, objName + (objName == "" ? "" : ".") + type.Name);
@@ -1883,33 +1883,33 @@ namespace BelteTia.ViewModels
         /// "20,00 %" under a German culture. Other decimals become currency. Null becomes an empty
         /// string.
         /// </summary>
-        private static string GetFormattedValue(string keyA, object valueA, Parcel parcel = null)
+        private static string GetFormattedValue(string key, object value, Parcel parcel = null)
         {
             // Return parcels get an "R" marker in their custom services, unless the carrier
             // services already carry "R" or the custom text already has one. Adding to a null
             // object yields just "R".
-            if (keyA.EndsWith("CustomServices") && parcel?.IsReturnParcel == true &&
+            if (key.EndsWith("CustomServices") && parcel?.IsReturnParcel == true &&
                 !parcel.Services.Contains("R"))
             {
-                if (valueA == null || !valueA.ToString().Contains("R"))
-                    valueA += "R";
+                if (value == null || !value.ToString().Contains("R"))
+                    value += "R";
             }
 
             // Goodwill parcels are marked with "K" in the same way. A parcel that is both a return
             // and a goodwill parcel gets both letters, "RK".
-            if (keyA.EndsWith("CustomServices") && parcel?.IsGoodWillParcel == true)
+            if (key.EndsWith("CustomServices") && parcel?.IsGoodWillParcel == true)
             {
-                if (valueA == null || !valueA.ToString().Contains("K"))
-                    valueA += "K";
+                if (value == null || !value.ToString().Contains("K"))
+                    value += "K";
             }
 
-            var valueStr = valueA switch
+            var valueStr = value switch
             {
                 null => "",
-                DateTime _ => ((DateTime)valueA).ToString("d"),
-                decimal _ when keyA.EndsWith("Vat") => $"{valueA:P}",
-                decimal _ => $"{valueA:C}",
-                _ => valueA.ToString()
+                DateTime _ => ((DateTime)value).ToString("d"),
+                decimal _ when key.EndsWith("Vat") => $"{value:P}",
+                decimal _ => $"{value:C}",
+                _ => value.ToString()
             };
 
             return valueStr;
@@ -1938,27 +1938,27 @@ namespace BelteTia.ViewModels
         /// Each command runs its work on a pool thread. Collection and property updates go back
         /// through the Dispatcher, because WPF-bound collections must be changed on the UI thread.
         /// </summary>
-        private async void OPT_SearchInvoicesAndCredits(object obj)
+        private async void ExecuteSearchInvoicesAndCredits(object obj)
         {
             await Task.Run(() => { SearchInvoicesAndCredits(null); });
         }
 
-        private async void OPT_GetHighestInvoiceAndCreditNumber(object obj)
+        private async void ExecuteGetHighestInvoiceAndCreditNumber(object obj)
         {
             await Task.Run(GetHighestInvoiceAndCreditNumber);
         }
 
-        private async void OPT_GenerateInvoices(object obj)
+        private async void ExecuteGenerateInvoices(object obj)
         {
             await Task.Run(GenerateInvoices);
         }
 
-        private async void OPT_GenerateCredits(object obj)
+        private async void ExecuteGenerateCredits(object obj)
         {
             await Task.Run(GenerateCredits);
         }
 
-        private async void OPT_PrintInvoices(object obj)
+        private async void ExecutePrintInvoices(object obj)
         {
             await Task.Run(() =>
             {
@@ -1968,7 +1968,7 @@ namespace BelteTia.ViewModels
             });
         }
 
-        private async void OPT_ExportParcelsCsv(object obj)
+        private async void ExecuteExportParcelsCsv(object obj)
         {
             await Task.Run(() =>
             {
@@ -1978,7 +1978,7 @@ namespace BelteTia.ViewModels
             });
         }
 
-        private async void OPT_ExportInvoicesCsv(object obj)
+        private async void ExecuteExportInvoicesCsv(object obj)
         {
             await Task.Run(() =>
             {
@@ -1987,7 +1987,7 @@ namespace BelteTia.ViewModels
             });
         }
 
-        private async void OPT_ExportCreditsCsv(object obj)
+        private async void ExecuteExportCreditsCsv(object obj)
         {
             await Task.Run(() =>
             {
@@ -1996,17 +1996,17 @@ namespace BelteTia.ViewModels
             });
         }
 
-        private async void OPT_CancelInvoices(object obj)
+        private async void ExecuteCancelInvoices(object obj)
         {
             await Task.Run(() => { CancelInvoices(SelectedInvoices?.ToList()); });
         }
 
-        private async void OPT_PrintCredits(object obj)
+        private async void ExecutePrintCredits(object obj)
         {
             await Task.Run(() => { PrintCredits(SelectedCredits?.ToList()); });
         }
 
-        private async void OPT_PrintReminder(object obj)
+        private async void ExecutePrintReminder(object obj)
         {
             await Task.Run(() =>
             {
@@ -2016,32 +2016,32 @@ namespace BelteTia.ViewModels
             });
         }
 
-        private async void OPT_SearchInvoices(object obj)
+        private async void ExecuteSearchInvoices(object obj)
         {
             await Task.Run(() => SearchInvoicesAndCredits(Filter));
         }
 
-        private async void OPT_UpdateHighestInvoiceNumber(object obj)
+        private async void ExecuteUpdateHighestInvoiceNumber(object obj)
         {
             await Task.Run(UpdateHighestInvoiceNumber);
         }
 
-        private async void OPT_UpdateHighestCreditNumber(object obj)
+        private async void ExecuteUpdateHighestCreditNumber(object obj)
         {
             await Task.Run(UpdateHighestCreditNumber);
         }
 
-        private async void OPT_DeleteInvoices(object obj)
+        private async void ExecuteDeleteInvoices(object obj)
         {
             await Task.Run(() => { DeleteInvoices(SelectedInvoices.ToList()); });
         }
 
-        private async void OPT_DeleteCredits(object obj)
+        private async void ExecuteDeleteCredits(object obj)
         {
             await Task.Run(() => { DeleteCredits(SelectedCredits.ToList()); });
         }
 
-        private async void OPT_ToggleIsPaid(object obj)
+        private async void ExecuteToggleIsPaid(object obj)
         {
             await Task.Run(() => { ToggleIsPaid(SelectedInvoices.ToList()); });
         }

@@ -158,17 +158,17 @@ namespace BelteTia.ViewModels {
     /// ActivatePage runs after the search.
     /// </summary>
     public void ActivatePageAndSearch(PageViewModel pvm, string filter) {
-      if (pvm is ParcelsViewModel pvm2) {
-        pvm2.Filter = filter;
-        pvm2.SearchParcelsCommand.Execute(null);
+      if (pvm is ParcelsViewModel parcelsViewModel) {
+        parcelsViewModel.Filter = filter;
+        parcelsViewModel.SearchParcelsCommand.Execute(null);
       }
-      if (pvm is InvoicesViewModel pvm3) {
-        pvm3.Filter = filter;
-        pvm3.SearchInvoicesCommand.Execute(null);
+      if (pvm is InvoicesViewModel invoicesViewModel) {
+        invoicesViewModel.Filter = filter;
+        invoicesViewModel.SearchInvoicesCommand.Execute(null);
       }
-      if (pvm is CustomerViewModel pvm4) {
-        pvm4.Filter = filter;
-        pvm4.SearchCustomersCommand.Execute(null);
+      if (pvm is CustomerViewModel customerViewModel) {
+        customerViewModel.Filter = filter;
+        customerViewModel.SearchCustomersCommand.Execute(null);
       }
       ActivatePage(pvm);
     }

@@ -285,8 +285,8 @@ namespace BelteTia.ViewModels
                     // customers.
                     Customer customer = db.Customers.Find(parcel.CustomerKey);
                     List<Price> prices = PricesViewModel.GetCustomerPrices(db, customer);
-                    List<ServicePrice> declaredValuePrices = PricesViewModel.GetCustomerServicePrices(db, customer, out List<ServicePrice> signatureValuePrices);
-                    List<CustomServicePrice> customServicePrices = PricesViewModel.GetCustomerCustomServicePrices(db, customer, out List<CustomServicePrice> customApproachPrices);
+                    List<ServicePrice> servicePrices = PricesViewModel.GetCustomerServicePrices(db, customer, out List<ServicePrice> defaultServicePrices);
+                    List<CustomServicePrice> customServicePrices = PricesViewModel.GetCustomerCustomServicePrices(db, customer, out List<CustomServicePrice> defaultCustomServicePrices);
 
                     // Goodwill parcels are billed nothing for shipping and standard services.
                     // Custom services below are still priced.
@@ -305,10 +305,10 @@ namespace BelteTia.ViewModels
                         ? 0
                         : Calculation.CalculateServicesAmount(parcel.Services,
                                                 parcel.CountryCode,
-                                                declaredValuePrices,
-                                                signatureValuePrices,
+                                                servicePrices,
+                                                defaultServicePrices,
                                                 out List<string> _);
-                    parcel.CustomServicesAmount = Calculation.CalculateCustomServicesAmount(parcel.CustomServices, customServicePrices, customApproachPrices, out List<string> _);
+                    parcel.CustomServicesAmount = Calculation.CalculateCustomServicesAmount(parcel.CustomServices, customServicePrices, defaultCustomServicePrices, out List<string> _);
 
                     // Each affected invoice is collected once, keyed by InvoiceId, so it is
                     // recalculated only a single time.

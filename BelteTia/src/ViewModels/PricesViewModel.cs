@@ -542,10 +542,10 @@ namespace BelteTia.ViewModels
                     var elementCount = db.Prices.Count() + db.ServicePrices.Count() + db.Surcharges.Count();
                     // A single counter runs across all three loops, so the progress keeps rising
                     // across the tables instead of restarting for each one.
-                    var value = 0;
+                    var iteration = 0;
                     foreach (var item in db.Prices)
                     {
-                        value++;
+                        iteration++;
 
                         // Every zone column is adjusted. Weight is left as it is, so the
                         // protection of default rows by weight still applies afterwards.
@@ -562,7 +562,7 @@ namespace BelteTia.ViewModels
                         // Rounding to two decimals limits the UI to at most about a hundred
                         // distinct steps. Dispatcher.Invoke blocks this loop until the UI has
                         // taken the value.
-                        var progress = System.Math.Round(value / (double)elementCount, 2);
+                        var progress = System.Math.Round(iteration / (double)elementCount, 2);
                         Application.Current?.Dispatcher.Invoke(() =>
                         {
                             Progress = progress;
@@ -571,10 +571,10 @@ namespace BelteTia.ViewModels
 
                     foreach (var item in db.ServicePrices)
                     {
-                        value++;
+                        iteration++;
 
                         item.Price = item.Price.AdjustAmount(IndexAdjustment);
-                        var progress = System.Math.Round(value / (double)elementCount, 2);
+                        var progress = System.Math.Round(iteration / (double)elementCount, 2);
                         Application.Current?.Dispatcher.Invoke(() =>
                         {
                             Progress = progress;
@@ -582,10 +582,10 @@ namespace BelteTia.ViewModels
                     }
                     foreach (var item in db.Surcharges)
                     {
-                        value++;
+                        iteration++;
 
                         item.Amount = item.Amount.AdjustAmount(IndexAdjustment);
-                        var progress = System.Math.Round(value / (double)elementCount, 2);
+                        var progress = System.Math.Round(iteration / (double)elementCount, 2);
                         Application.Current?.Dispatcher.Invoke(() =>
                         {
                             Progress = progress;

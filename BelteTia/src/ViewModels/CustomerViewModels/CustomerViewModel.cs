@@ -960,15 +960,15 @@ namespace BelteTia.ViewModels.CustomerViewModels
             {
                 // Weights are matched with Equals4DigitPrecision rather than exact equality, so
                 // two weights that differ only past the fourth decimal count as the same weight.
-                var p = customerPrices.FirstOrDefault(x => x.Weight.Equals4DigitPrecision(intermediaryPrice.Weight));
-                if (p == null)
+                var customerPrice = customerPrices.FirstOrDefault(x => x.Weight.Equals4DigitPrecision(intermediaryPrice.Weight));
+                if (customerPrice == null)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Kundenpreis mit dem Gewicht {intermediaryPrice.Weight} nicht gefunden.", true);
                     return false;
                 }
 
-                if (intermediaryPrice.Price_2 > p.Price_2)
+                if (intermediaryPrice.Price_2 > customerPrice.Price_2)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 2 kann nicht größer als der Kundenpreis sein.",
@@ -976,7 +976,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_3 > p.Price_3)
+                if (intermediaryPrice.Price_3 > customerPrice.Price_3)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 3 kann nicht größer als der Kundenpreis sein.",
@@ -984,7 +984,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_4 > p.Price_4)
+                if (intermediaryPrice.Price_4 > customerPrice.Price_4)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 4 kann nicht größer als der Kundenpreis sein.",
@@ -992,7 +992,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_5 > p.Price_5)
+                if (intermediaryPrice.Price_5 > customerPrice.Price_5)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 5 kann nicht größer als der Kundenpreis sein.",
@@ -1000,7 +1000,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_6 > p.Price_6)
+                if (intermediaryPrice.Price_6 > customerPrice.Price_6)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 6 kann nicht größer als der Kundenpreis sein.",
@@ -1008,7 +1008,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_7 > p.Price_7)
+                if (intermediaryPrice.Price_7 > customerPrice.Price_7)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 7 kann nicht größer als der Kundenpreis sein.",
@@ -1016,7 +1016,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_8 > p.Price_8)
+                if (intermediaryPrice.Price_8 > customerPrice.Price_8)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone 8 kann nicht größer als der Kundenpreis sein.",
@@ -1024,7 +1024,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_A > p.Price_A)
+                if (intermediaryPrice.Price_A > customerPrice.Price_A)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone A kann nicht größer als der Kundenpreis sein.",
@@ -1032,7 +1032,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                     return false;
                 }
 
-                if (intermediaryPrice.Price_D > p.Price_D)
+                if (intermediaryPrice.Price_D > customerPrice.Price_D)
                 {
                     SystemMessageHandler.AddMessage(
                         $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone D kann nicht größer als der Kundenpreis sein.",
@@ -1042,7 +1042,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
 
                 // Zone T is checked last. A reseller price equal to the customer price passes in
                 // every zone; only a larger one is rejected.
-                if (intermediaryPrice.Price_T <= p.Price_T) continue;
+                if (intermediaryPrice.Price_T <= customerPrice.Price_T) continue;
                 SystemMessageHandler.AddMessage(
                     $"Vermittlerpreis mit dem Gewicht {intermediaryPrice.Weight} in Zone T kann nicht größer als der Kundenpreis sein.",
                     true);
@@ -1426,16 +1426,16 @@ namespace BelteTia.ViewModels.CustomerViewModels
             await Task.Run(() =>
             {
                 using var db = new ApplicationDbContext();
-                var temp = db.Customers
+                var customer = db.Customers
                     .Include(x => x.NotInvoicedParcels)
                     .Include(x => x.Invoices)
                     .ThenInclude(p => p.Parcels)
                     .SingleOrDefault(x => x.Id == customerId);
-                if (temp == null) return;
+                if (customer == null) return;
                 // The parcel list joins parcels on the customer's invoices with parcels not yet
                 // invoiced; the invoiced ones come first.
-                var invoiceParcels = temp.Invoices.SelectMany(x => x.Parcels).ToList();
-                invoiceParcels.AddRange(temp.NotInvoicedParcels);
+                var invoiceParcels = customer.Invoices.SelectMany(x => x.Parcels).ToList();
+                invoiceParcels.AddRange(customer.NotInvoicedParcels);
 
                 Application.Current?.Dispatcher.Invoke(() =>
                 {

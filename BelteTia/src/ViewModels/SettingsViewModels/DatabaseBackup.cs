@@ -54,10 +54,10 @@ namespace BelteTia.ViewModels.SettingsViewModels
 			if (separatorIndex < 0)
 				return;
 			var name = backupFile.Name.Substring(0, separatorIndex);
-			var newName = backupFile.Name.Replace(name + "_", "").Replace("_" + ApplicationSettings.DatabasePath.Name, "");
+			var dateText = backupFile.Name.Replace(name + "_", "").Replace("_" + ApplicationSettings.DatabasePath.Name, "");
 			try
 			{
-				DateTaken = DateTime.ParseExact(newName, DateFormat, CultureInfo.InvariantCulture);
+				DateTaken = DateTime.ParseExact(dateText, DateFormat, CultureInfo.InvariantCulture);
 				Size = FileUtility.GetFileSizeInMB(backupFile);
 				Name = name;
 				IsValid = true;

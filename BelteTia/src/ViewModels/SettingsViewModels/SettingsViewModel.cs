@@ -264,9 +264,9 @@ namespace BelteTia.ViewModels.SettingsViewModels
 
         private void GetDatabaseBackups()
         {
-            var directories = Directory.GetFiles(ApplicationSettings.DatabasePath.DirectoryName, "*" + DatabaseBackup.Extension);
+            var backupFiles = Directory.GetFiles(ApplicationSettings.DatabasePath.DirectoryName, "*" + DatabaseBackup.Extension);
 
-            foreach (var backup in directories)
+            foreach (var backup in backupFiles)
             {
                 var fileInfo = new FileInfo(backup);
 
@@ -380,9 +380,9 @@ namespace BelteTia.ViewModels.SettingsViewModels
                 if (destinationPath.Exists) destinationPath.Delete();
                 updaterExeFileInfo.CopyTo(destinationPath.FullName);
 
-                var list = new List<string> { ApplicationSettings.LocalMsiPath.FullName, Process.GetCurrentProcess().ProcessName, Process.GetCurrentProcess().MainModule?.FileName };
+                var arguments = new List<string> { ApplicationSettings.LocalMsiPath.FullName, Process.GetCurrentProcess().ProcessName, Process.GetCurrentProcess().MainModule?.FileName };
 
-                Process.Start(destinationPath.FullName, list!);
+                Process.Start(destinationPath.FullName, arguments!);
 
                 //Application schließen
                 Application.Current?.Dispatcher.Invoke(() =>
