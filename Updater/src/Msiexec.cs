@@ -24,8 +24,7 @@ namespace Updater
                 process.Start();
                 process.BeginOutputReadLine();
                 process.WaitForExit();
-                var output = _lines.ToString();
-                return output;
+                return _lines.ToString();
             }
         }
 

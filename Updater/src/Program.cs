@@ -28,7 +28,7 @@ namespace Updater
             if (!String.IsNullOrEmpty(searchProcess))
                 Process.GetProcessesByName(searchProcess).FirstOrDefault()?.WaitForExit(3000);
 
-            string resultOfInstallation = new Msiexec().Run(installer);
+            new Msiexec().Run(installer);
             if (String.IsNullOrEmpty(updatedProcess))
                 return;
             // Relative paths resolve against the current directory; a missing executable is

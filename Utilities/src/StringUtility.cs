@@ -16,8 +16,7 @@ namespace Utilities
             var end = html.IndexOf(endIdentifier, start, StringComparison.OrdinalIgnoreCase);
             if (end < 0) throw new InvalidOperationException($"identifier {endIdentifier} missing from html");
 
-            var substring = html.Substring(start, end - start + endIdentifier.Length);
-            return substring;
+            return html.Substring(start, end - start + endIdentifier.Length);
         }
 
         public static string RemoveIllegalCharactersFromFileName(string fileName)

@@ -81,10 +81,8 @@ namespace BelteTia.Model
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (!(obj is Customer)) return false;
-            var other = (Customer)obj;
-            var test = other.Id == Id;
-            return test;
+            if (obj is not Customer other) return false;
+            return other.Id == Id;
         }
     }
 }

@@ -52,9 +52,8 @@ namespace BelteTia.Model
                 if (InvoiceNumber.ToString().Length > 4)
                 {
                     var first4 = InvoiceNumber.ToString().Substring(0, 4);
-                    var spacer = @"-";
                     var rest = InvoiceNumber.ToString();
-                    return first4 + spacer + rest.Substring(4, rest.Length - 4);
+                    return first4 + "-" + rest.Substring(4, rest.Length - 4);
                 }
 
                 return InvoiceNumber.ToString();

@@ -69,9 +69,8 @@ namespace BelteTia.Model
         /// </summary>
         private string GetParcelServices()
         {
-            var services = "";
-            var s = ParcelServices?.Where(x => x.Name != "#").Select(m => m.Name).Distinct() ?? new List<string>();
-            var result = string.Join(services, s.ToArray());
+            var names = ParcelServices?.Where(x => x.Name != "#").Select(m => m.Name).Distinct() ?? new List<string>();
+            var result = string.Join("", names);
             if (Regex.Matches(result,"R").Count > 1) result = Regex.Replace(result, "R", "") + "R";
             return result;
         }

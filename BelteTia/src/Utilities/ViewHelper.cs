@@ -17,9 +17,9 @@ namespace BelteTia.Utilities
                 for (int i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
                 {
                     DependencyObject child = VisualTreeHelper.GetChild(depObj, i);
-                    if (child != null && child is T)
+                    if (child is T match)
                     {
-                        yield return (T)child;
+                        yield return match;
                     }
 
                     foreach (T childOfChild in FindVisualChildren<T>(child))

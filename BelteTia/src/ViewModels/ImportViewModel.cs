@@ -622,7 +622,7 @@ public class ImportViewModel : PageViewModel
         {
             Progress = 0;
 
-            var encoding = Encoding.GetEncoding(1252);
+            var encoding = Encoding1252;
 
             long linecount = 0;
 
@@ -861,7 +861,7 @@ public class ImportViewModel : PageViewModel
                 Customers.Clear();
             });
 
-            var engine = new FileHelperAsyncEngine<GlsCustomer>(Encoding.GetEncoding(1252));
+            var engine = new FileHelperAsyncEngine<GlsCustomer>(Encoding1252);
             using(engine)
             {
                 engine.BeginReadFile(csvPath);

@@ -1212,7 +1212,7 @@ namespace BelteTia.ViewModels
             try
             {
                 if (!invoices.Any()) return;
-                var count = (double)invoices.Count;
+                var count = invoices.Count;
 
                 var exportItems = GetExportItems(invoices.OrderBy(x => x.InvoiceNumber));
 
@@ -1250,7 +1250,7 @@ namespace BelteTia.ViewModels
             try
             {
                 if (!invoices.Any()) return;
-                var count = (double)invoices.Sum(x => x.Parcels.Count);
+                var count = invoices.Sum(x => x.Parcels.Count);
 
                 foreach (var invoice in invoices.OrderBy(x => x.InvoiceNumber))
                 {
@@ -1312,7 +1312,7 @@ namespace BelteTia.ViewModels
             try
             {
                 if (!credits.Any()) return;
-                var count = (double)credits.Count;
+                var count = credits.Count;
 
                 var exportItems = GetExportItems(credits.OrderBy(x => x.CreditNumber));
 
@@ -1906,7 +1906,7 @@ namespace BelteTia.ViewModels
             var valueStr = value switch
             {
                 null => "",
-                DateTime _ => ((DateTime)value).ToString("d"),
+                DateTime date => date.ToString("d"),
                 decimal _ when key.EndsWith("Vat") => $"{value:P}",
                 decimal _ => $"{value:C}",
                 _ => value.ToString()
@@ -1921,7 +1921,7 @@ namespace BelteTia.ViewModels
         /// </summary>
         public static byte[] PdfConvert(string html, string title)
         {
-            var bytes = Pdf.From(html)
+            return Pdf.From(html)
             .OfSize(PaperSize.A4)
             .WithTitle(title)
             .WithoutOutline()
@@ -1929,7 +1929,6 @@ namespace BelteTia.ViewModels
             .Portrait()
             .Comressed()
             .Content();
-            return bytes;
         }
 
         #region async command executes

@@ -194,7 +194,6 @@ namespace BelteTia.ViewModels
                 Parcel parcel = db.Parcels
                     .Include(x => x.ParcelServices)
                     .Include(x => x.Customer)
-                    .Include(x => x.Customer)
                     .Include(x => x.Invoice)
                     .ThenInclude(i => i.Customer)
                     .SingleOrDefault(x => x.ParcelNumber == idFilter.Filter);

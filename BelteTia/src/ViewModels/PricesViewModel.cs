@@ -872,21 +872,21 @@ namespace BelteTia.ViewModels
                 {
                     Customer = customer,
                     Code = "b",
-                    Price = (decimal)13,
+                    Price = 13,
                     NewCodes = "33131,33156"
                 },
                 new ()
                 {
                     Customer = customer,
                     Code = "s",
-                    Price = (decimal)16,
+                    Price = 16,
                     NewCodes = "33131,33156"
                 },
                 new ()
                 {
                     Customer = customer,
                     Code = "U",
-                    Price = (decimal)2,
+                    Price = 2,
                     NewCodes = "30106,31106",
                 },
                 new ()
@@ -1040,7 +1040,7 @@ namespace BelteTia.ViewModels
                     Price_A = (decimal)4.71,
                     Price_D = (decimal)8.84,
                     Price_2 = (decimal)11.2,
-                    Price_3 = (decimal)12,
+                    Price_3 = 12,
                     Price_4 = (decimal)14.48,
                     Price_5 = (decimal)18.96,
                     Price_6 = (decimal)23.64,
@@ -1053,14 +1053,14 @@ namespace BelteTia.ViewModels
                     Weight = 20,
                     Price_A = (decimal)5.09,
                     Price_D = (decimal)9.77,
-                    Price_2 = (decimal)12,
+                    Price_2 = 12,
                     Price_3 = (decimal)12.88,
                     Price_4 = (decimal)15.59,
                     Price_5 = (decimal)20.51,
                     Price_6 = (decimal)25.67,
                     Price_7 = (decimal)45.88,
                     Price_8 = (decimal)102.81,
-                    Price_T = (decimal)12,
+                    Price_T = 12,
                 },
                                   new () {
                     Customer = customer,
@@ -1221,7 +1221,7 @@ namespace BelteTia.ViewModels
                     Price_A = (decimal)4.71,
                     Price_D = (decimal)8.84,
                     Price_2 = (decimal)11.2,
-                    Price_3 = (decimal)12,
+                    Price_3 = 12,
                     Price_4 = (decimal)14.48,
                     Price_5 = (decimal)18.96,
                     Price_6 = (decimal)23.64,
@@ -1234,14 +1234,14 @@ namespace BelteTia.ViewModels
                     Weight = 20,
                     Price_A = (decimal)5.09,
                     Price_D = (decimal)9.77,
-                    Price_2 = (decimal)12,
+                    Price_2 = 12,
                     Price_3 = (decimal)12.88,
                     Price_4 = (decimal)15.59,
                     Price_5 = (decimal)20.51,
                     Price_6 = (decimal)25.67,
                     Price_7 = (decimal)45.88,
                     Price_8 = (decimal)102.81,
-                    Price_T = (decimal)12,
+                    Price_T = 12,
                 },
                                   new () {
                     Customer = customer,

@@ -1345,7 +1345,7 @@ namespace BelteTia.ViewModels.CustomerViewModels
                                  StringComparison.OrdinalIgnoreCase) == true))
                 {
                     LoadCustomerRelations(db, customer);
-                    Application.Current?.Dispatcher.Invoke((Action)(() => { Customers.Add(customer); }));
+                    Application.Current?.Dispatcher.Invoke(() => { Customers.Add(customer); });
                     OnPropertyChanged("SearchResultGridIsVisible");
                     // The break adds a customer only once, even when several of its properties
                     // match.

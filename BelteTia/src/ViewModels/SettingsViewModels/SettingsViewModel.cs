@@ -417,8 +417,8 @@ namespace BelteTia.ViewModels.SettingsViewModels
 
         private void client_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
-            double bytesIn = double.Parse(e.BytesReceived.ToString());
-            double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+            double bytesIn = e.BytesReceived;
+            double totalBytes = e.TotalBytesToReceive;
 
             Application.Current?.Dispatcher.Invoke(() =>
             {
@@ -486,9 +486,8 @@ namespace BelteTia.ViewModels.SettingsViewModels
             if (ApplicationSettings.OnlineVersionUrl.Contains("old-updates.example") ||
                 ApplicationSettings.MsiDownloadUrl.Contains("old-updates.example"))
             {
-                ApplicationSettings.OnlineVersionUrl = "https://updates.example/version.txt";
-                ApplicationSettings.MsiDownloadUrl =
-                    "https://updates.example/InvoiceSetup.msi";
+                ApplicationSettings.OnlineVersionUrl = ApplicationSettings.ONLINEVERSIONURL;
+                ApplicationSettings.MsiDownloadUrl = ApplicationSettings.MSIDOWNLOADURL;
             }
         }
 
